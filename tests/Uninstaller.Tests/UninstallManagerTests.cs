@@ -5,6 +5,7 @@ namespace Uninstaller.Tests
     /// <summary>
     /// The uninstall steps as they run where the maker's DLLs and Windows PowerShell are absent.
     /// </summary>
+    [Collection("Registry")]
     public class UninstallManagerTests
     {
         [Fact]
