@@ -28,7 +28,7 @@ namespace Uninstaller
                             {
                                 sc.Stop();
                                 DateTime endTime = DateTime.UtcNow.AddSeconds(15);
-                                while (sc.Status == ServiceControllerStatus.Running && DateTime.UtcNow < endTime)
+                                while (sc.Status != ServiceControllerStatus.Stopped && DateTime.UtcNow < endTime)
                                 {
                                     Thread.Sleep(500);
                                     sc.Refresh();
@@ -65,7 +65,7 @@ namespace Uninstaller
                             {
                                 sc.Start();
                                 DateTime endTime = DateTime.UtcNow.AddSeconds(15);
-                                while (sc.Status == ServiceControllerStatus.Stopped && DateTime.UtcNow < endTime)
+                                while (sc.Status != ServiceControllerStatus.Running && DateTime.UtcNow < endTime)
                                 {
                                     Thread.Sleep(500);
                                     sc.Refresh();
