@@ -118,10 +118,10 @@ namespace Uninstaller
         /// <param name="args">The parameter to execute relevant executor.</param>
         static int Main(string[] args)
         {
-            // [Security 20260407] Issue 6: strip GetEnvironmentVariable override paths so a
+            // [Security 20260407] Strip GetEnvironmentVariable override paths so a
             // later platform-call-site PATH lookup cannot fall back to attacker-influenced
             // directories. Harmless if nothing was set; must run before any
-            // Process.Start / LoadLibrary / Marshal.DllImport call.
+            // Process.Start / LoadLibrary / DllImport call.
             Uninstaller.CommonFunction.StripBlockedProcessEnvironmentVariables();
 
             Program p = new Program();
@@ -135,9 +135,9 @@ namespace Uninstaller
                 UninstallManager.ShowLog("Redirection Trust Policy enabled successfully.");
             }
 
-            // [Security 20260407] Issue 5: restrict uninstaller-level DLL resolution to
+            // [Security 20260407] Restrict uninstaller-level DLL resolution to
             // System32 + trusted app dir. Eliminates CWD / PATH-based DLL hijack for
-            // any Marshal.DllImport("..., SetLastError = true") in this process.
+            // any DllImport in this process.
             SetDefaultDllDirectories(LOAD_LIBRARY_SEARCH_SYSTEM32 | LOAD_LIBRARY_SEARCH_APPLICATION_DIR);
 
             int exitCode = 0;
