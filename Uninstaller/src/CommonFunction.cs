@@ -649,7 +649,7 @@ namespace Uninstaller
             if (!Directory.Exists(path))
             {
                 // Directory doesn't exist, create and apply permissions
-                DirectoryInfo di = Directory.CreateDirectory(path, ds);
+                Directory.CreateDirectory(path, ds);
             }
             else
             {
