@@ -72,16 +72,14 @@ namespace ACUninstallManager
 				string LocalTemp = AppDomain.CurrentDomain.SetupInformation.ApplicationBase;
 				if (!LocalTemp.Contains("AppData\\Local\\Temp\\{EA96AA9C-93AD-4BB9-A539-41D62F18EDB7}"))
 				{
-					LocalTemp = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData).ToString() + "\\Temp\\{EA96AA9C-93AD-4BB9-A539-41D62F18EDB7}\\";
+					LocalTemp = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + "\\Temp\\{EA96AA9C-93AD-4BB9-A539-41D62F18EDB7}\\";
 				}
 				if (!Directory.Exists(LocalTemp))
 				{
 					Directory.CreateDirectory(LocalTemp);
 				}
-				StorageFolder assemblyFolder = await StorageFolder.GetFolderFromPathAsync(LocalTemp);
-				DateTime dt = DateTime.Now;
-				var dirfile = dt.ToString("yyyyMMdd-HHmmss");
-				StorageFolder encryFolder = assemblyFolder;
+				StorageFolder encryFolder = await StorageFolder.GetFolderFromPathAsync(LocalTemp);
+				var dirfile = DateTime.Now.ToString("yyyyMMdd-HHmmss");
 				StorageFile encryFile = await encryFolder.CreateFileAsync("ACUTLog_" + dirfile + ".logE", CreationCollisionOption.ReplaceExisting);
 				await FileIO.WriteBufferAsync(encryFile, buffEncrypted);
 				return true;
