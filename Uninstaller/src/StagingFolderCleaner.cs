@@ -28,17 +28,17 @@ namespace Uninstaller
             if (exitCode != 0)
                 return;
 
-            string programFilesPath = Path.Combine(
+            string stagingFolderPath = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
                 @"BRIVERIA\ACUTStaging\");
 
             // Safety check: only delete if we are actually running from the staging folder
-            if (!GlobalVariables.exepath.StartsWith(programFilesPath, StringComparison.OrdinalIgnoreCase))
+            if (!GlobalVariables.exepath.StartsWith(stagingFolderPath, StringComparison.OrdinalIgnoreCase))
                 return;
 
             try
             {
-                ScheduleDirectoryForDeletion(programFilesPath);
+                ScheduleDirectoryForDeletion(stagingFolderPath);
             }
             catch (Exception ex)
             {
